@@ -214,7 +214,7 @@ namespace VG_StopService
                     Boolean oldlogfile = false;
 
                     // Use old foldername if it exists
-                    foldername = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\T-Com\Traces";
+                    foldername = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\MilaBex\Traces";
                     // The older trace folder is preferred when it exists. Otherwise the newer one
                     // is created.
                     if (Directory.Exists(foldername))
@@ -223,7 +223,7 @@ namespace VG_StopService
                     }
                     else
                     {
-                        foldername = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Swyx\Traces";
+                        foldername = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Velvodex\Traces";
                         try
                         {
                             Directory.CreateDirectory(foldername);
@@ -235,8 +235,8 @@ namespace VG_StopService
                     }
 
                     moduleName = "reporting";
-                    // The timestamp comes from files in foldername, while the name is built under
-                    // the folder chosen by oldlogfile.
+                    // The timestamp comes from today's files in foldername, the folder that
+                    // oldlogfile names below.
                     get_logfiletime(foldername, moduleName, ref now);
                     logfile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
                               String.Format(@"\{6}\Traces\visualgroups_reporting-{0:00}{1:00}{2:00}-{3:00}{4:00}{5:00}.log",

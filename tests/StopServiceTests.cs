@@ -105,5 +105,61 @@ namespace VG_StopService.Tests
             Assert.Null(Run(null, LogFile));
             Assert.Contains(ErrorLine, Trace(Path.Combine(traceFolder, "traces")));
         }
+        [Fact]
+        public void LogfileFolderIsCreatedAndTraced()
+        {
+            Run("Running", LogFile);
+            String[] files = Directory.GetFiles(Path.Combine(traceFolder, "traces"));
+            Assert.Single(files);
+            Assert.Matches(@"/reporting-" + Today + @"-\d{6}\.log$", files[0]);
+            Assert.Contains(StartLine, File.ReadAllText(files[0]));
+        }
+
+        [Theory]
+        [InlineData(19999999, true)]
+        [InlineData(20000000, false)]
+        public void TodaysFileIsReusedWhileUnderLimit(long length, bool reused)
+        {
+            String todaysFile = Path.Combine(Directory.CreateDirectory(Path.Combine(traceFolder, "traces")).FullName, "reporting-" + Today + "-000000.log");
+            using (FileStream stream = File.Create(todaysFile))
+            {
+                stream.SetLength(length);
+            }
+            Run("Running", LogFile);
+            Assert.Equal(reused, new FileInfo(todaysFile).Length > length);
+            Assert.Equal(reused ? 1 : 2, Directory.GetFiles(Path.Combine(traceFolder, "traces")).Length);
+        }
+
+        [Fact]
+        public void LevelBelowZeroTracesNothing()
+        {
+            Run("Running", LogFile, "-1");
+            Assert.False(Directory.Exists(traceFolder));
+        }
+
+        [Theory]
+        [InlineData("Velvodex", false)]
+        [InlineData("MilaBex", true)]
+        public void WithoutTracingKeyTraceGoesToDefaultFolder(String company, bool olderFolderExists)
+        {
+            String companyFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), company);
+            bool existed = Directory.Exists(companyFolder);
+            if (olderFolderExists)
+            {
+                Directory.CreateDirectory(Path.Combine(companyFolder, "Traces"));
+            }
+            try
+            {
+                Run("Running", null);
+                Assert.Contains(StartLine, String.Join("\n", Directory.GetFiles(Path.Combine(companyFolder, "Traces"), "visualgroups_reporting-" + Today + "-*.log").Select(File.ReadAllText)));
+            }
+            finally
+            {
+                if (!existed && Directory.Exists(companyFolder))
+                {
+                    Directory.Delete(companyFolder, true);
+                }
+            }
+        }
     }
 }
