@@ -73,6 +73,11 @@ namespace VG_StopService.Tests
             return String.Join("\n", Directory.GetFiles(folder).Select(File.ReadAllText));
         }
 
+        String TracesFolder
+        {
+            get { return Path.Combine(traceFolder, "traces"); }
+        }
+
         String LogFile
         {
             get { return traceFolder + @"\traces\reporting.log"; }
@@ -89,27 +94,27 @@ namespace VG_StopService.Tests
         public void RunningOrPausedServiceIsStopped(String status)
         {
             Assert.Equal("Stopped", Run(status, LogFile));
-            Assert.Contains(StartLine, Trace(Path.Combine(traceFolder, "traces")));
+            Assert.Contains(StartLine, Trace(TracesFolder));
         }
 
         [Fact]
         public void ServiceInOtherStateIsLeftAlone()
         {
             Assert.Equal("StartPending", Run("StartPending", LogFile));
-            Assert.DoesNotContain(ErrorLine, Trace(Path.Combine(traceFolder, "traces")));
+            Assert.DoesNotContain(ErrorLine, Trace(TracesFolder));
         }
 
         [Fact]
         public void ServiceNotInstalledIsTracedAsError()
         {
             Assert.Null(Run(null, LogFile));
-            Assert.Contains(ErrorLine, Trace(Path.Combine(traceFolder, "traces")));
+            Assert.Contains(ErrorLine, Trace(TracesFolder));
         }
         [Fact]
         public void LogfileFolderIsCreatedAndTraced()
         {
             Run("Running", LogFile);
-            String[] files = Directory.GetFiles(Path.Combine(traceFolder, "traces"));
+            String[] files = Directory.GetFiles(TracesFolder);
             Assert.Single(files);
             Assert.Matches(@"/reporting-" + Today + @"-\d{6}\.log$", files[0]);
             Assert.Contains(StartLine, File.ReadAllText(files[0]));
@@ -120,14 +125,14 @@ namespace VG_StopService.Tests
         [InlineData(20000000, false)]
         public void TodaysFileIsReusedWhileUnderLimit(long length, bool reused)
         {
-            String todaysFile = Path.Combine(Directory.CreateDirectory(Path.Combine(traceFolder, "traces")).FullName, "reporting-" + Today + "-000000.log");
+            String todaysFile = Path.Combine(Directory.CreateDirectory(TracesFolder).FullName, "reporting-" + Today + "-000000.log");
             using (FileStream stream = File.Create(todaysFile))
             {
                 stream.SetLength(length);
             }
             Run("Running", LogFile);
             Assert.Equal(reused, new FileInfo(todaysFile).Length > length);
-            Assert.Equal(reused ? 1 : 2, Directory.GetFiles(Path.Combine(traceFolder, "traces")).Length);
+            Assert.Equal(reused ? 1 : 2, Directory.GetFiles(TracesFolder).Length);
         }
 
         [Fact]
