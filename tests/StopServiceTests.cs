@@ -67,10 +67,10 @@ namespace VG_StopService.Tests
             key.Close();
         }
 
-        // All that the run traced in folder, file by file.
-        static String Trace(String folder)
+        // All that the run traced in the files of folder that fit pattern, file by file.
+        static String Trace(String folder, String pattern = "*")
         {
-            return String.Join("\n", Directory.GetFiles(folder).Select(File.ReadAllText));
+            return String.Join("\n", Directory.GetFiles(folder, pattern).Select(File.ReadAllText));
         }
 
         String TracesFolder
@@ -110,6 +110,7 @@ namespace VG_StopService.Tests
             Assert.Null(Run(null, LogFile));
             Assert.Contains(ErrorLine, Trace(TracesFolder));
         }
+
         [Fact]
         public void LogfileFolderIsCreatedAndTraced()
         {
@@ -156,7 +157,7 @@ namespace VG_StopService.Tests
             try
             {
                 Run("Running", null);
-                Assert.Contains(StartLine, String.Join("\n", Directory.GetFiles(Path.Combine(companyFolder, "Traces"), "visualgroups_reporting-" + Today + "-*.log").Select(File.ReadAllText)));
+                Assert.Contains(StartLine, Trace(Path.Combine(companyFolder, "Traces"), "visualgroups_reporting-" + Today + "-*.log"));
             }
             finally
             {
