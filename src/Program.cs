@@ -183,9 +183,12 @@ namespace VG_StopService
                             foldername = logfile.Substring(0, logfile.LastIndexOf(@"\"));
                             Directory.CreateDirectory(foldername);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
-                            logfile = String.Format("Error creating map {0}, {1}", logfile.Substring(0, logfile.LastIndexOf(@"\")), ex);
+                            // The folder can't be created: the outer catch leaves logfile empty, so
+                            // the default folder is used.
+                            logfile = String.Empty;
+                            throw;
                         }
 
                         get_logfiletime(foldername, moduleName, ref now);

@@ -31,6 +31,7 @@ namespace VG_StopService.Tests
             {
                 Directory.Delete(traceFolder, true);
             }
+            File.Delete(traceFolder);
         }
 
         // Runs VG_StopService.exe as the README starts it, with the service in state status (null:
@@ -144,9 +145,10 @@ namespace VG_StopService.Tests
         }
 
         [Theory]
-        [InlineData("Velvodex", false)]
-        [InlineData("MilaBex", true)]
-        public void WithoutTracingKeyTraceGoesToDefaultFolder(String company, bool olderFolderExists)
+        [InlineData("Velvodex", false, false)]
+        [InlineData("MilaBex", true, false)]
+        [InlineData("Velvodex", false, true)]
+        public void WithoutTracingKeyOrLogfileFolderTraceGoesToDefaultFolder(String company, bool olderFolderExists, bool logfileFolderBlocked)
         {
             String companyFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), company);
             bool existed = Directory.Exists(companyFolder);
@@ -156,7 +158,12 @@ namespace VG_StopService.Tests
             }
             try
             {
-                Run("Running", null);
+                if (logfileFolderBlocked)
+                {
+                    // A file stands where the logfile's folder is to be created.
+                    File.WriteAllText(traceFolder, String.Empty);
+                }
+                Run("Running", logfileFolderBlocked ? LogFile : null);
                 Assert.Contains(StartLine, Trace(Path.Combine(companyFolder, "Traces"), "visualgroups_reporting-" + Today + "-*.log"));
             }
             finally
