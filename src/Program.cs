@@ -82,11 +82,10 @@ namespace VG_StopService
                         try
                         {
                             // File size is too small, no new log file
-                            FileInfo logfileinfo = new FileInfo(logfile);
                             // Only files under 20,000,000 bytes are reused. If several match, the
                             // last one enumerated sets the time, so appends continue in that file
                             // until it grows past the limit.
-                            if (logfileinfo.Length < 20000000)
+                            if (new FileInfo(logfile).Length < 20000000)
                             {
                                 // Matching names end in "HHMMSS.log", so Length-10, -8 and -6 pick
                                 // hours, minutes and seconds. For "...-134501.log" that is
@@ -136,8 +135,7 @@ namespace VG_StopService
                 // Determine logfile first, it may save some work
                 try
                 {
-                    object regGetLogFileValue = velvodexKey.GetValue("logfile", String.Empty);
-                    logfile = regGetLogFileValue.ToString();
+                    logfile = velvodexKey.GetValue("logfile", String.Empty).ToString();
                 }
                 catch (Exception)
                 {
@@ -147,9 +145,8 @@ namespace VG_StopService
                 // Loglevel aus der Registry holen
                 try
                 {
-                    object regGetLogLevelValue = velvodexKey.GetValue("reporting", String.Empty);
                     // A missing or non-numeric value leaves loglevel at 0.
-                    loglevel = Convert.ToInt32(regGetLogLevelValue.ToString());
+                    loglevel = Convert.ToInt32(velvodexKey.GetValue("reporting", String.Empty).ToString());
                 }
                 catch (Exception)
                 {
